@@ -1,0 +1,175 @@
+using System; 
+using System.ComponentModel; 
+using System.Runtime.InteropServices; 
+using System.Windows.Forms; 
+using System.Timers; 
+
+namespace oscilloscope { 
+    public class Ecran : Control { 
+
+	private const uint GL_LINES = 0x0001; 
+	private const uint GL_LINE_STRIP = 0x0003; 
+	private const uint GL_DEPTH_BUFFER_BIT = 0x00000100; 
+	private const uint GL_COLOR_BUFFER_BIT = 0x00004000; 
+	private const uint GL_MODELVIEW = 0x1700; 
+	private const uint GL_PROJECTION = 0x1701; 
+
+	private static float intervalleTimer = 40 / 1000.0f; 
+
+	private System.Timers.Timer timer; 
+
+	private unsafe HDC__ *hDC; 
+	private unsafe HGLRC__ *hglRC; 
+
+	private float[] voie1, voie2; 
+
+	private bool voie1Active, voie2Active; 
+
+	[Category("Paramètres")] 
+	[Description("Voie 1 active")] 
+	[DefaultValue(true)] 
+	public bool Voie1Active { 
+
+	    [return: MarshalAs(UnmanagedType.U1)]
+	    get { return this.voie1Active; }
+	    [param: MarshalAs(UnmanagedType.U1)]
+	    set { this.voie1Active = value; } 
+
+	} 
+
+	[Category("Paramètres")] 
+	[Description("Voie 2 active")] 
+	[DefaultValue(true)] 
+	public bool Voie2Active { 
+
+	    [return: MarshalAs(UnmanagedType.U1)]
+	    get { return this.voie2Active; }
+	    [param: MarshalAs(UnmanagedType.U1)]
+	    set { this.voie2Active = value; } 
+
+	} 
+
+	[Description("Voie 1 (de -100f à 100f). Taille 601.")] 
+	[Category("Paramètres")] 
+	public float[] Voie1 { 
+
+	    get { return this.voie1; } 
+
+	} 
+
+	[Category("Paramètres")] 
+	[Description("Voie 2 (de -100f à 100f). Taille 601.")] 
+	public float[] Voie2 { 
+
+	    get { return this.voie2; } 
+
+	} 
+
+	private unsafe void du() { 
+	    Module1.wglMakeCurrent(null, null);
+	    Module1.wglDeleteContext(this.hglRC); 
+	} 
+
+	protected override void OnPaint(PaintEventArgs e) { 
+	    this.Redessine();
+	} 
+
+	protected override unsafe void OnResize(EventArgs e) { 
+	    Module1.wglMakeCurrent(this.hDC, this.hglRC);
+	    Module1.glViewport(0, 0, this.Width, this.Height);
+	    Module1.glMatrixMode(GL_PROJECTION);
+	    Module1.glLoadIdentity();
+	    // The projection spans x 0..600 and y -108..100, so sample index t maps directly to x and
+	    // sample values to y; the grid only fills -100..100, leaving a strip below it.
+	    Module1.gluOrtho2D(0, 600, -108, 100);
+	} 
+
+	private unsafe void Redessine() { 
+	    Module1.wglMakeCurrent(this.hDC, this.hglRC);
+	    Module1.glClearColor(0, 0, 0, 1);
+	    Module1.glClear(GL_COLOR_BUFFER_BIT | GL_DEPTH_BUFFER_BIT);
+	    Module1.glMatrixMode(GL_MODELVIEW);
+	    Module1.glLoadIdentity(); 
+
+	    Module1.glColor3d(0, 1, 0); 
+	    Module1.glBegin(GL_LINES);
+	    // This colour replaces the green set above before any vertex, so the grid lines come out
+	    // darker than the frame.
+	    Module1.glColor3d(0, 0.5, 0); 
+
+	    // Nine inner lines each way: x steps of 60 and y steps of 20 split 600 by 200 into ten by
+	    // ten squares.
+	    for (int i = 1; i < 10; i++) { 
+		Module1.glVertex2d(60 * i, -100);
+		Module1.glVertex2d(60 * i, 100);
+		Module1.glVertex2d(0, -100 + i * 20);
+		Module1.glVertex2d(600, -100 + i * 20);
+	    } 
+
+	    // Frame, vertical centre at x 300 and horizontal centre at y 0, still in the same GL_LINES
+	    // batch, drawn in full green.
+	    Module1.glColor3d(0, 1, 0); 
+	    Module1.glVertex2d(0, -100);
+	    Module1.glVertex2d(0, 100);
+	    Module1.glVertex2d(0, -100);
+	    Module1.glVertex2d(600, -100);
+	    Module1.glVertex2d(600, -100);
+	    Module1.glVertex2d(600, 100);
+	    Module1.glVertex2d(0, 100);
+	    Module1.glVertex2d(600, 100);
+	    Module1.glVertex2d(300, -100);
+	    Module1.glVertex2d(300, 100);
+	    Module1.glVertex2d(0, 0);
+	    Module1.glVertex2d(600, 0);
+	    Module1.glEnd();
+	    
+	    if (this.voie1Active) {
+		Module1.glColor3d(1, 0, 1);
+		Module1.glBegin(GL_LINE_STRIP);
+		// The loop reads indexes 0 to 600, so each array must hold at least 601 values or indexing
+		// throws.
+		for (int t = 0; t <= 600; t++) {
+		    // Samples equal to exactly zero are skipped, so the strip joins the neighbouring
+		    // non-zero samples with a straight segment instead of dropping to the centre line.
+		    if (this.voie1[t] != 0) { 
+			 Module1.glVertex2d((float)t, this.voie1[t]);
+		    } 
+		} 
+		Module1.glEnd(); 
+	    } 
+	    if (this.voie2Active) { 
+		Module1.glColor3d(0, 0, 1);
+		Module1.glBegin(GL_LINE_STRIP);
+		for (int t = 0; t <= 600; t++) { 
+		    if (this.voie2[t] != 0) { 
+			 Module1.glVertex2d((float)t, this.voie2[t]);
+		    }
+		} 
+		Module1.glEnd(); 
+	    } 
+	    
+	    // The scene is drawn off-screen and shown only here.
+	    Module1.SwapBuffers(this.hDC);
+	} 
+
+	private void RappelTimer(Object sender, ElapsedEventArgs e) { 
+	    this.Redessine();
+	} 
+
+	/// <summary>
+	/// The GL context is released only on explicit disposal; base.Dispose runs even if that release
+	/// throws.
+	/// </summary>
+	protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing) { 
+	    if (disposing) { 
+		try { 
+		    this.du();
+		} finally { 
+		    base.Dispose(disposing);
+		} 
+	    } else { 
+		base.Dispose(disposing);
+	    } 
+	} 
+    } 
+} 
