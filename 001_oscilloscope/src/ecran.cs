@@ -65,6 +65,31 @@ namespace oscilloscope {
 
 	} 
 
+	public unsafe Ecran() { 
+	    this.voie1 = new float[601];
+	    this.voie2 = new float[601];
+	    this.voie1Active = true;
+	    this.voie2Active = true; 
+
+	    // Contexte OpenGL sur la fenetre du controle, en RGBA et double tampon
+	    this.hDC = Module1.GetDC(this.Handle);
+	    PIXELFORMATDESCRIPTOR pfd = new PIXELFORMATDESCRIPTOR();
+	    pfd.nSize = (ushort)sizeof(PIXELFORMATDESCRIPTOR);
+	    pfd.nVersion = 1;
+	    pfd.dwFlags = Module1.PFD_DRAW_TO_WINDOW | Module1.PFD_SUPPORT_OPENGL | Module1.PFD_DOUBLEBUFFER;
+	    pfd.iPixelType = Module1.PFD_TYPE_RGBA;
+	    pfd.cColorBits = 24;
+	    pfd.cDepthBits = 16;
+	    Module1.SetPixelFormat(this.hDC, Module1.ChoosePixelFormat(this.hDC, &pfd), &pfd);
+	    this.hglRC = Module1.wglCreateContext(this.hDC); 
+
+	    // Redessine toutes les intervalleTimer secondes, dans le fil de l'interface
+	    this.timer = new System.Timers.Timer(intervalleTimer * 1000);
+	    this.timer.SynchronizingObject = this;
+	    this.timer.Elapsed += new ElapsedEventHandler(this.RappelTimer);
+	    this.timer.Start();
+	} 
+
 	private unsafe void du() { 
 	    Module1.wglMakeCurrent(null, null);
 	    Module1.wglDeleteContext(this.hglRC); 
