@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.ComponentModel;
 using System.Windows.Forms;
+using System.IO;
 
 // Fenêtre graphique avec le Scope
 
@@ -10,6 +11,7 @@ namespace oscilloscope {
     private System.Windows.Forms.Button start;
     private Ecran ecran;
     private System.Windows.Forms.Timer timer;
+    private System.IO.Ports.SerialPort portSerie;
 
     private System.ComponentModel.IContainer components;
 
@@ -39,6 +41,9 @@ namespace oscilloscope {
     public float voltDivision1;    // En valeur de volts
     public float voltDivision2;
     public int timeDivision;   // En index des ComboBox
+
+    // Temps / div en ms, dans l'ordre de la ComboBox : 60 echantillons par division
+    private static readonly float[] tempsDivision = {0.5f, 1, 2, 5, 10};
 
     public Form1() {
         bool initialise = false;
@@ -80,6 +85,7 @@ namespace oscilloscope {
         start = new System.Windows.Forms.Button();
         ecran = new Ecran();
         timer = new System.Windows.Forms.Timer(components);
+        portSerie = new System.IO.Ports.SerialPort(components);
         CBvoie1 = new System.Windows.Forms.CheckBox();
         TBamplitude1 = new System.Windows.Forms.TextBox();
         TBmoyenne1 = new System.Windows.Forms.TextBox();
@@ -120,6 +126,10 @@ namespace oscilloscope {
 
         timer.Interval = 80;
         timer.Tick += new System.EventHandler(tickTimer);
+
+        // Liaison serie avec la carte d'acquisition (8N1)
+        portSerie.BaudRate = 115200;
+        portSerie.ReadTimeout = 500;
 
         // Case a cocher permettant de choisir les voies
         CBvoie1.AutoSize = true;
@@ -427,6 +437,82 @@ namespace oscilloscope {
             // Ground is back at the bottom of the screen, so the mid-screen mark is cleared.
             labelBas.Text = "0V";
         }
+    }
+
+    // connexion a la carte sur la voie COM choisie
+    private void clicConnect(object sender, System.EventArgs e) {
+
+        // on ferme la liaison precedente avant de changer de port
+        portSerie.Close();
+        try {
+            portSerie.PortName = "COM" + TBcom.Text;
+            portSerie.Open();
+            etatOscillo.Text = "Oscilloscope connecté sur " + portSerie.PortName + ".";
+            start.Enabled = true;
+        } catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is ArgumentException || ex is InvalidOperationException) {
+            arretAcquisition();
+            etatOscillo.Text = "Echec de la connexion sur COM" + TBcom.Text + ".";
+            start.Enabled = false;
+        }
+    }
+
+    // lance ou arrete l'acquisition
+    private void clicStart(object sender, System.EventArgs e) {
+
+        if (timer.Enabled) {
+            arretAcquisition();
+        } else {
+            timer.Start();
+            start.Text = "Stop";
+        }
+    }
+
+    private void arretAcquisition() {
+        timer.Stop();
+        start.Text = "Start";
+    }
+
+    // une trame par tick : 601 echantillons de la voie 1 puis 601 de la voie 2
+    private void tickTimer(object sender, System.EventArgs e) {
+
+        byte[] trame = new byte[4 * 601];
+        try {
+            // on demande une trame pour le temps / div choisi
+            portSerie.Write(new byte[] {(byte)timeDivision}, 0, 1);
+            for (int lu = 0; lu < trame.Length; ) {
+                lu += portSerie.Read(trame, lu, trame.Length - lu);
+            }
+        } catch (Exception ex) when (ex is TimeoutException || ex is IOException || ex is InvalidOperationException) {
+            arretAcquisition();
+            etatOscillo.Text = "Liaison avec l'oscilloscope perdue.";
+            return;
+        }
+
+        afficheVoie(trame, 0, ecran.Voie1, voltDivision1, TBamplitude1, TBmoyenne1);
+        afficheVoie(trame, 2 * 601, ecran.Voie2, voltDivision2, TBamplitude2, TBmoyenne2);
+        TBfe.Text = (60 / tempsDivision[timeDivision]).ToString();
+    }
+
+    // convertit les echantillons d'une voie (10 bits sur deux octets, poids fort en premier)
+    private void afficheVoie(byte[] trame, int debut, float[] voie, float voltDivision, TextBox amplitude, TextBox moyenne) {
+
+        int min = 1023, max = 0, somme = 0;
+        for (int t = 0; t <= 600; t++) {
+            int n = trame[debut + 2 * t] << 8 | trame[debut + 2 * t + 1];
+            min = Math.Min(min, n);
+            max = Math.Max(max, n);
+            somme += n;
+            // 0V au milieu de l'ecran avec la reference a 2,5V, sinon en bas
+            if (CB25.Checked) {
+                voie[t] = (n - 512) / voltDivision;
+            } else {
+                voie[t] = n / voltDivision - 100;
+            }
+        }
+
+        // en volts : 1024 pas pour 5V
+        amplitude.Text = String.Format("{0:0.00} V", (max - min) * 5 / 2048f);
+        moyenne.Text = String.Format("{0:0.00} V", somme * 5 / 1024f / 601 - (CB25.Checked ? 2.5f : 0));
     }
 }
 }
