@@ -167,7 +167,7 @@ namespace oscilloscope {
                     Controle<ComboBox>("timeDiv").SelectedIndex = i;
                     NouvelleTrame();
                     Assert.Equal(fe[i], Controle<TextBox>("TBfe").Text);
-                    // premier minimum du sinus de 500 Hz aux trois quarts de sa periode
+                    // le sinus de 500 Hz est a son minimum aux trois quarts de sa periode
                     int periode = int.Parse(fe[i]) * 1000 / 500;
                     Assert.Equal(Ecran.Voie1.Min(), Ecran.Voie1[periode * 3 / 4]);
                 }
