@@ -180,7 +180,7 @@ namespace oscilloscope {
                 Controle<TextBox>("TBcom").Text = numero;
                 Controle<Button>("connect").PerformClick();
                 Assert.False(Controle<Button>("start").Enabled);
-                Assert.Equal("Echec de la connexion sur COM" + numero + ".", Controle<Label>("etatOscillo").Text);
+                Assert.Equal("Échec de la connexion sur COM" + numero + ".", Controle<Label>("etatOscillo").Text);
             }
         }
 

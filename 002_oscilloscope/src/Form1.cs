@@ -451,7 +451,7 @@ namespace oscilloscope {
             start.Enabled = true;
         } catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is ArgumentException || ex is InvalidOperationException) {
             arretAcquisition();
-            etatOscillo.Text = "Echec de la connexion sur COM" + TBcom.Text + ".";
+            etatOscillo.Text = "Échec de la connexion sur COM" + TBcom.Text + ".";
             start.Enabled = false;
         }
     }
@@ -467,6 +467,7 @@ namespace oscilloscope {
         }
     }
 
+    // arrete l'acquisition et remet le bouton sur Start
     private void arretAcquisition() {
         timer.Stop();
         start.Text = "Start";
