@@ -1,4 +1,4 @@
-/* Stand-in for the Windows WGL and GDI calls of Module1 (Ecran/src/Module1.cs), for Mono
+/* Stand-in for the Windows WGL and GDI calls of AppelsNatifs (Ecran/src/AppelsNatifs.cs), for Mono
  * on X11: GetDC, ChoosePixelFormat, SetPixelFormat, SwapBuffers and the wgl context calls, over GLX
  * on a display connection of its own. Under Mono a control's Handle is its X window id, which
  * stands here for the device context. Ecran.dll.config sends the calls here. */

@@ -72,16 +72,16 @@ namespace oscilloscope {
 	    this.voie2Active = true; 
 
 	    // Contexte OpenGL sur la fenetre du controle, en RGBA et double tampon
-	    this.hDC = Module1.GetDC(this.Handle);
+	    this.hDC = AppelsNatifs.GetDC(this.Handle);
 	    PIXELFORMATDESCRIPTOR pfd = new PIXELFORMATDESCRIPTOR();
 	    pfd.nSize = (ushort)sizeof(PIXELFORMATDESCRIPTOR);
 	    pfd.nVersion = 1;
-	    pfd.dwFlags = Module1.PFD_DRAW_TO_WINDOW | Module1.PFD_SUPPORT_OPENGL | Module1.PFD_DOUBLEBUFFER;
-	    pfd.iPixelType = Module1.PFD_TYPE_RGBA;
+	    pfd.dwFlags = AppelsNatifs.PFD_DRAW_TO_WINDOW | AppelsNatifs.PFD_SUPPORT_OPENGL | AppelsNatifs.PFD_DOUBLEBUFFER;
+	    pfd.iPixelType = AppelsNatifs.PFD_TYPE_RGBA;
 	    pfd.cColorBits = 24;
 	    pfd.cDepthBits = 16;
-	    Module1.SetPixelFormat(this.hDC, Module1.ChoosePixelFormat(this.hDC, &pfd), &pfd);
-	    this.hglRC = Module1.wglCreateContext(this.hDC); 
+	    AppelsNatifs.SetPixelFormat(this.hDC, AppelsNatifs.ChoosePixelFormat(this.hDC, &pfd), &pfd);
+	    this.hglRC = AppelsNatifs.wglCreateContext(this.hDC); 
 
 	    // Redessine toutes les intervalleTimer secondes, dans le fil de l'interface
 	    this.timer = new System.Timers.Timer(intervalleTimer * 1000);
@@ -90,9 +90,9 @@ namespace oscilloscope {
 	    this.timer.Start();
 	} 
 
-	private unsafe void du() { 
-	    Module1.wglMakeCurrent(null, null);
-	    Module1.wglDeleteContext(this.hglRC); 
+	private unsafe void libereContexte() { 
+	    AppelsNatifs.wglMakeCurrent(null, null);
+	    AppelsNatifs.wglDeleteContext(this.hglRC); 
 	} 
 
 	protected override void OnPaint(PaintEventArgs e) { 
@@ -100,81 +100,81 @@ namespace oscilloscope {
 	} 
 
 	protected override unsafe void OnResize(EventArgs e) { 
-	    Module1.wglMakeCurrent(this.hDC, this.hglRC);
-	    Module1.glViewport(0, 0, this.Width, this.Height);
-	    Module1.glMatrixMode(GL_PROJECTION);
-	    Module1.glLoadIdentity();
+	    AppelsNatifs.wglMakeCurrent(this.hDC, this.hglRC);
+	    AppelsNatifs.glViewport(0, 0, this.Width, this.Height);
+	    AppelsNatifs.glMatrixMode(GL_PROJECTION);
+	    AppelsNatifs.glLoadIdentity();
 	    // The projection spans x 0..600 and y -108..100, so sample index t maps directly to x and
 	    // sample values to y; the grid only fills -100..100, leaving a strip below it.
-	    Module1.gluOrtho2D(0, 600, -108, 100);
+	    AppelsNatifs.gluOrtho2D(0, 600, -108, 100);
 	} 
 
 	private unsafe void Redessine() { 
-	    Module1.wglMakeCurrent(this.hDC, this.hglRC);
-	    Module1.glClearColor(0, 0, 0, 1);
-	    Module1.glClear(GL_COLOR_BUFFER_BIT | GL_DEPTH_BUFFER_BIT);
-	    Module1.glMatrixMode(GL_MODELVIEW);
-	    Module1.glLoadIdentity(); 
+	    AppelsNatifs.wglMakeCurrent(this.hDC, this.hglRC);
+	    AppelsNatifs.glClearColor(0, 0, 0, 1);
+	    AppelsNatifs.glClear(GL_COLOR_BUFFER_BIT | GL_DEPTH_BUFFER_BIT);
+	    AppelsNatifs.glMatrixMode(GL_MODELVIEW);
+	    AppelsNatifs.glLoadIdentity(); 
 
-	    Module1.glColor3d(0, 1, 0); 
-	    Module1.glBegin(GL_LINES);
+	    AppelsNatifs.glColor3d(0, 1, 0); 
+	    AppelsNatifs.glBegin(GL_LINES);
 	    // This colour replaces the green set above before any vertex, so the grid lines come out
 	    // darker than the frame.
-	    Module1.glColor3d(0, 0.5, 0); 
+	    AppelsNatifs.glColor3d(0, 0.5, 0); 
 
 	    // Nine inner lines each way: x steps of 60 and y steps of 20 split 600 by 200 into ten by
 	    // ten squares.
 	    for (int i = 1; i < 10; i++) { 
-		Module1.glVertex2d(60 * i, -100);
-		Module1.glVertex2d(60 * i, 100);
-		Module1.glVertex2d(0, -100 + i * 20);
-		Module1.glVertex2d(600, -100 + i * 20);
+		AppelsNatifs.glVertex2d(60 * i, -100);
+		AppelsNatifs.glVertex2d(60 * i, 100);
+		AppelsNatifs.glVertex2d(0, -100 + i * 20);
+		AppelsNatifs.glVertex2d(600, -100 + i * 20);
 	    } 
 
 	    // Frame, vertical centre at x 300 and horizontal centre at y 0, still in the same GL_LINES
 	    // batch, drawn in full green.
-	    Module1.glColor3d(0, 1, 0); 
-	    Module1.glVertex2d(0, -100);
-	    Module1.glVertex2d(0, 100);
-	    Module1.glVertex2d(0, -100);
-	    Module1.glVertex2d(600, -100);
-	    Module1.glVertex2d(600, -100);
-	    Module1.glVertex2d(600, 100);
-	    Module1.glVertex2d(0, 100);
-	    Module1.glVertex2d(600, 100);
-	    Module1.glVertex2d(300, -100);
-	    Module1.glVertex2d(300, 100);
-	    Module1.glVertex2d(0, 0);
-	    Module1.glVertex2d(600, 0);
-	    Module1.glEnd();
+	    AppelsNatifs.glColor3d(0, 1, 0); 
+	    AppelsNatifs.glVertex2d(0, -100);
+	    AppelsNatifs.glVertex2d(0, 100);
+	    AppelsNatifs.glVertex2d(0, -100);
+	    AppelsNatifs.glVertex2d(600, -100);
+	    AppelsNatifs.glVertex2d(600, -100);
+	    AppelsNatifs.glVertex2d(600, 100);
+	    AppelsNatifs.glVertex2d(0, 100);
+	    AppelsNatifs.glVertex2d(600, 100);
+	    AppelsNatifs.glVertex2d(300, -100);
+	    AppelsNatifs.glVertex2d(300, 100);
+	    AppelsNatifs.glVertex2d(0, 0);
+	    AppelsNatifs.glVertex2d(600, 0);
+	    AppelsNatifs.glEnd();
 	    
 	    if (this.voie1Active) {
-		Module1.glColor3d(1, 0, 1);
-		Module1.glBegin(GL_LINE_STRIP);
+		AppelsNatifs.glColor3d(1, 0, 1);
+		AppelsNatifs.glBegin(GL_LINE_STRIP);
 		// The loop reads indexes 0 to 600, so each array must hold at least 601 values or indexing
 		// throws.
 		for (int t = 0; t <= 600; t++) {
 		    // Samples equal to exactly zero are skipped, so the strip joins the neighbouring
 		    // non-zero samples with a straight segment instead of dropping to the centre line.
 		    if (this.voie1[t] != 0) { 
-			 Module1.glVertex2d((float)t, this.voie1[t]);
+			 AppelsNatifs.glVertex2d((float)t, this.voie1[t]);
 		    } 
 		} 
-		Module1.glEnd(); 
+		AppelsNatifs.glEnd(); 
 	    } 
 	    if (this.voie2Active) { 
-		Module1.glColor3d(0, 0, 1);
-		Module1.glBegin(GL_LINE_STRIP);
+		AppelsNatifs.glColor3d(0, 0, 1);
+		AppelsNatifs.glBegin(GL_LINE_STRIP);
 		for (int t = 0; t <= 600; t++) { 
 		    if (this.voie2[t] != 0) { 
-			 Module1.glVertex2d((float)t, this.voie2[t]);
+			 AppelsNatifs.glVertex2d((float)t, this.voie2[t]);
 		    }
 		} 
-		Module1.glEnd(); 
+		AppelsNatifs.glEnd(); 
 	    } 
 	    
 	    // The scene is drawn off-screen and shown only here.
-	    Module1.SwapBuffers(this.hDC);
+	    AppelsNatifs.SwapBuffers(this.hDC);
 	} 
 
 	private void RappelTimer(Object sender, ElapsedEventArgs e) { 
@@ -188,7 +188,7 @@ namespace oscilloscope {
 	protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing) { 
 	    if (disposing) { 
 		try { 
-		    this.du();
+		    this.libereContexte();
 		} finally { 
 		    base.Dispose(disposing);
 		} 

@@ -19,7 +19,7 @@ namespace oscilloscope {
         public uint dwLayerMask, dwVisibleMask, dwDamageMask;
     }
 
-    internal static unsafe class Module1 {
+    internal static unsafe class AppelsNatifs {
         public const uint PFD_DOUBLEBUFFER = 0x00000001;
         public const uint PFD_DRAW_TO_WINDOW = 0x00000004;
         public const uint PFD_SUPPORT_OPENGL = 0x00000020;
