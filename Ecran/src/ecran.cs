@@ -1,6 +1,5 @@
 using System; 
 using System.ComponentModel; 
-using System.Runtime.InteropServices; 
 using System.Windows.Forms; 
 using System.Timers; 
 
@@ -30,9 +29,7 @@ namespace oscilloscope {
 	[DefaultValue(true)] 
 	public bool Voie1Active { 
 
-	    [return: MarshalAs(UnmanagedType.U1)]
 	    get { return this.voie1Active; }
-	    [param: MarshalAs(UnmanagedType.U1)]
 	    set { this.voie1Active = value; } 
 
 	} 
@@ -42,9 +39,7 @@ namespace oscilloscope {
 	[DefaultValue(true)] 
 	public bool Voie2Active { 
 
-	    [return: MarshalAs(UnmanagedType.U1)]
 	    get { return this.voie2Active; }
-	    [param: MarshalAs(UnmanagedType.U1)]
 	    set { this.voie2Active = value; } 
 
 	} 
@@ -157,7 +152,7 @@ namespace oscilloscope {
 		    // Samples equal to exactly zero are skipped, so the strip joins the neighbouring
 		    // non-zero samples with a straight segment instead of dropping to the centre line.
 		    if (this.voie1[t] != 0) { 
-			 AppelsNatifs.glVertex2d((float)t, this.voie1[t]);
+			 AppelsNatifs.glVertex2d(t, this.voie1[t]);
 		    } 
 		} 
 		AppelsNatifs.glEnd(); 
@@ -167,7 +162,7 @@ namespace oscilloscope {
 		AppelsNatifs.glBegin(GL_LINE_STRIP);
 		for (int t = 0; t <= 600; t++) { 
 		    if (this.voie2[t] != 0) { 
-			 AppelsNatifs.glVertex2d((float)t, this.voie2[t]);
+			 AppelsNatifs.glVertex2d(t, this.voie2[t]);
 		    }
 		} 
 		AppelsNatifs.glEnd(); 
@@ -185,7 +180,7 @@ namespace oscilloscope {
 	/// The GL context is released only on explicit disposal; base.Dispose runs even if that release
 	/// throws.
 	/// </summary>
-	protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing) { 
+	protected override void Dispose(bool disposing) { 
 	    if (disposing) { 
 		try { 
 		    this.libereContexte();
